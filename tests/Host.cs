@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -25,14 +26,19 @@ internal static class Host
 
     public static List<string> Run(string scene, params string[] settings) { return RunIn(NewGame(settings), scene); }
 
+    /// <summary>Each run is a fresh start of the example, so no state outlives it.</summary>
     public static List<string> RunIn(string game, string scene)
     {
-        TextWriter previous = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try { new Scene(game).Run(scene.Split('\n')); }
-        finally { Console.SetOut(previous); }
-        return output.ToString().Split('\n').Select(l => l.TrimEnd('\r')).ToList();
+        string file = Path.Combine(game, "test.scene");
+        File.WriteAllText(file, scene);
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+        foreach (string argument in new[] { Path.Combine(AppContext.BaseDirectory, "Example.dll"), file, game }) start.ArgumentList.Add(argument);
+        using (Process process = Process.Start(start))
+        {
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return output.Split('\n').Select(l => l.TrimEnd('\r')).ToList();
+        }
     }
 
     public static List<string> Status(List<string> output) { return output.Where(l => l.StartsWith("frame ")).ToList(); }

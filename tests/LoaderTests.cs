@@ -24,7 +24,7 @@ public class LoaderTests
     [Fact]
     public void UnloadRemovesEveryPatch()
     {
-        Host.Run("frames 1");
+        new Scene(Host.NewGame()).Run(new[] { "frames 1" });
         var info = Harmony.GetPatchInfo(AccessTools.Method(typeof(AimAssist), "LateUpdate"));
         Assert.True(info == null || (info.Prefixes.Count == 0 && info.Postfixes.Count == 0));
     }

@@ -60,9 +60,9 @@ namespace PerfectRandom.Sulfur.Core.Weapons
         private float currentMaxDistance;
         private int scanIntervalFrames = 3;
         private float maxAssistDistance = 50f;
-        private float minAimDot = 0.97f;
+        private float minAimDot = 0.8f;
         private float distanceVsDotBlend = 0.03f;
-        private float scoreThreshold = 0.5f;
+        private float scoreThreshold = 0.1f;
         private float hysteresisBonus = 1.005f;
         private float adsDistanceMultiplier = 1.5f;
         private float frictionStrength = 0.05f;

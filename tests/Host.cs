@@ -24,7 +24,12 @@ internal static class Host
         return game;
     }
 
-    public static List<string> Run(string scene, params string[] settings) { return RunIn(NewGame(settings), scene); }
+    public static List<string> Run(string scene, params string[] settings)
+    {
+        string game = NewGame(settings);
+        try { return RunIn(game, scene); }
+        finally { Directory.Delete(game, true); }
+    }
 
     /// <summary>Each run is a fresh start of the example, so no state outlives it.</summary>
     public static List<string> RunIn(string game, string scene)

@@ -46,6 +46,7 @@ public sealed class Scene
     private readonly string gameFolder;
     private readonly List<GameObject> objects = new List<GameObject>();
     private readonly Dictionary<string, Npc> npcs = new Dictionary<string, Npc>();
+    private readonly HashSet<ButtonControl> heldButtons = new HashSet<ButtonControl>();
     private readonly Dictionary<Npc, List<(Hitmesh.Data data, float2[] vertices)>> shapes = new Dictionary<Npc, List<(Hitmesh.Data, float2[])>>();
     private List<BaseUnityPlugin> plugins;
     private GameManager game;
@@ -110,8 +111,6 @@ public sealed class Scene
         foreach (ButtonControl held in heldButtons) held.Hold(false);
         EventSystem.current = null;
     }
-
-    private readonly HashSet<ButtonControl> heldButtons = new HashSet<ButtonControl>();
 
     private void Execute(string[] word)
     {

@@ -20,7 +20,7 @@ namespace Branedor.Sulfur.DeadeyeInstinct
         /// Smoothing state of the two modes. It is dropped whenever the assist stops acting.
         /// </summary>
         private static Vector2 magnetPull, naturalAssist, naturalDirection;
-        private static bool magnetReleased;
+        private static Unit magnetReleasedTarget;
 
         /// <summary>
         /// The aim assist's camera, recorded by Prefix each frame.
@@ -64,7 +64,7 @@ namespace Branedor.Sulfur.DeadeyeInstinct
         public static void ScanPostfix(AimAssist __instance)
         {
             if (!IsActing()) PullTargetSelector.Reset();
-            else if (DeadeyeInstinctPlugin.ActiveMode() != AssistMode.HardLock) PullTargetSelector.AfterOfficialScan(__instance);
+            else PullTargetSelector.AfterOfficialScan(__instance);
         }
 
         public static void Postfix(AimAssist __instance)
@@ -75,7 +75,7 @@ namespace Branedor.Sulfur.DeadeyeInstinct
             {
                 // The game's values stay as they are.
                 magnetPull = naturalAssist = naturalDirection = Vector2.zero;
-                magnetReleased = false;
+                magnetReleasedTarget = null;
                 return;
             }
 
@@ -123,18 +123,18 @@ namespace Branedor.Sulfur.DeadeyeInstinct
                 float angle, distance;
                 Vector2 toTarget = TurnToward(camera, point, out angle, out distance);
                 reach = toTarget.magnitude;
-                // Once the target has left the outer bubble, the magnet takes hold again only
-                // inside it by the snap-back padding.
-                if (angle > tuning.OuterBubbleAngleDegrees) magnetReleased = true;
-                else if (angle <= tuning.OuterBubbleAngleDegrees - tuning.MagnetSnapBackAnglePadding) magnetReleased = false;
-                float strength = magnetReleased ? 0f
+                // Once a target has left the outer bubble, the magnet takes hold of it again only
+                // inside it by the snap-back padding; a newly tracked target starts unreleased.
+                if (angle > tuning.OuterBubbleAngleDegrees) magnetReleasedTarget = trackedTarget;
+                else if (angle <= tuning.OuterBubbleAngleDegrees - tuning.MagnetSnapBackAnglePadding) magnetReleasedTarget = null;
+                float strength = magnetReleasedTarget == trackedTarget ? 0f
                     : BubbleStrength(tuning, angle, tuning.MagnetOuterEdgeStrength, tuning.MagnetEdgeSofteningPower)
                         * DistanceScale(aimAssist, tuning, distance) * MagnetInputScale(input, toTarget, tuning);
                 aim = Vector2.ClampMagnitude(toTarget, TurnLimit(tuning, strength));
             }
             else
             {
-                magnetReleased = false;
+                magnetReleasedTarget = null;
             }
 
             // The pull follows its aim at MagnetSmoothing and dies away at MagnetReleaseSmoothing.

@@ -37,6 +37,17 @@ public class MagnetTests
     }
 
     [Fact]
+    public void ReleaseAfterLeavingTheBubbleHoldsOnlyThatTarget()
+    {
+        // a, 36 degrees right, is outside the bubble and released; turning left to -90 tracks b,
+        // 31 degrees right of the view, which starts unreleased and is pulled.
+        var status = Host.Status(Host.Run("player 0 1.6 0 0 0\nnpc a 7.053 0.3 9.708\nnpc b -10.286 0.3 6.18\nframes 3\n"
+            + "move 1 0\nframes 30\nlook -30 0\nframes 3\nlook 0 0\nframes 30"));
+        Assert.Equal("b", Host.Part(status.Last(), "tracked"));
+        Assert.True(Host.Yaw(status.Last()) > -90f);
+    }
+
+    [Fact]
     public void LookingAwayEscapesThePull()
     {
         // Looking left at 0.2 degrees a frame: the escape lets the camera follow the input, while

@@ -85,6 +85,16 @@ public class HardLockTests
         Assert.Equal(chosen + " aligned", Host.Part(Host.Status(Host.Run(scene, settings))[0], "lock"));
     }
 
+    [Fact]
+    public void NothingToLockLeavesAMouseUsersViewStill()
+    {
+        // The game's own pick would be the friendly medic; the enemy is behind the wall.
+        string status = Host.Status(Host.Run("player 0 1.6 0 0 0\nnpc medic 1.5 0 12 friendly\nnpc grunt -2 0 10\n"
+            + "wall -1.6 1 7 1.5 4 0.5\nframes 60", HardLock))[0];
+        Assert.Equal("none", Host.Part(status, "lock"));
+        Assert.Equal(0f, Host.Yaw(status));
+    }
+
     [Theory]
     [InlineData("HardLock.HardLockMaxDistance=60", "none")]
     [InlineData("HardLock.HardLockMaxDistance=100", "far aligned")]

@@ -43,5 +43,9 @@ public class LoaderTests
         Assert.Equal("grunt aligned", Host.Part(status, "lock"));
         Assert.DoesNotContain("Retired", File.ReadAllText(path));
         Assert.Contains("Mode = HardLock", File.ReadAllText(path));
+        // A start with nothing to purge keeps every description and the edited value.
+        Host.RunIn(game, scene);
+        Assert.Equal(73, File.ReadAllLines(path).Count(l => l.StartsWith("## ")));
+        Assert.Contains("Mode = HardLock", File.ReadAllText(path));
     }
 }

@@ -75,7 +75,7 @@ namespace Branedor.Sulfur.DeadeyeInstinct.Config
             HardLockRecoilCompensation = config.Bind(hardLock, "HardLockRecoilCompensation", true, "Turn the view back onto the target after each recoil kick.");
 
             EnableWeakspotDebugOverlay = config.Bind(debug, "EnableWeakspotDebugOverlay", false, "Outline the best weakspot shapes.");
-            WeakspotDebugOnlyTrackedTarget = config.Bind(debug, "WeakspotDebugOnlyTrackedTarget", true, "Outline only the tracked target instead of every enemy.");
+            WeakspotDebugOnlyTrackedTarget = config.Bind(debug, "WeakspotDebugOnlyTrackedTarget", true, "Outline only the tracked target instead of every live NPC, friendly ones included.");
             WeakspotDebugShowAllPositiveShapes = config.Bind(debug, "WeakspotDebugShowAllPositiveShapes", false, "Outline every shape at or above WeakspotDebugMinimumMultiplier, not only the best.");
             WeakspotDebugMinimumMultiplier = config.Bind(debug, "WeakspotDebugMinimumMultiplier", 1f, "Smallest multiplier outlined when all positive shapes are shown.");
             WeakspotDebugLineWidth = config.Bind(debug, "WeakspotDebugLineWidth", 0.02f, "Outline width in metres.");

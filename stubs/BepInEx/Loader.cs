@@ -150,7 +150,7 @@ namespace BepInEx.Configuration
             if (saveOnInit) Save();
         }
 
-        /// <summary>Takes the value the file holds; an entry the file lacks is written with its default.</summary>
+        /// <summary>Takes the value the file holds, or the default, and writes the file with the entry's description.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             var definition = new ConfigDefinition(section, key);
@@ -164,7 +164,7 @@ namespace BepInEx.Configuration
                 OrphanedEntries.Remove(definition);
                 entry.Read(text);
             }
-            else Save();
+            Save();
             return entry;
         }
 

@@ -261,13 +261,14 @@ public sealed class Scene
     /// <summary>The control behind a KeyCode name: Mouse2 to Mouse4 on the mouse, the rest on the keyboard.</summary>
     private static ButtonControl Button(string keyCode)
     {
-        switch (Enum.Parse<KeyCode>(keyCode, true))
+        KeyCode code = Enum.Parse<KeyCode>(keyCode, true);
+        switch (code)
         {
             case KeyCode.Mouse2: return Mouse.current.middleButton;
             case KeyCode.Mouse3: return Mouse.current.backButton;
             case KeyCode.Mouse4: return Mouse.current.forwardButton;
         }
-        string name = keyCode.Replace("Alpha", "Digit").Replace("Keypad", "Numpad").Replace("Control", "Ctrl").Replace("Return", "Enter").Replace("BackQuote", "Backquote");
+        string name = code.ToString().Replace("Alpha", "Digit").Replace("Keypad", "Numpad").Replace("Control", "Ctrl").Replace("Return", "Enter").Replace("BackQuote", "Backquote");
         return Keyboard.current[Enum.Parse<Key>(name, true)];
     }
 

@@ -38,7 +38,8 @@ public class HardLockTests
     {
         var status = Host.Status(Host.Run(Enemy + "frames 60\nreload on\nframes 30\nreload off\nlock weapon on\nframes 30", HardLock, AutoFire));
         Assert.Equal("grunt aligned", Host.Part(status[0], "lock"));
-        Assert.InRange(Host.Shots(status[0]), 8, 10);
+        // One shot every 0.1 s: frames 1, 7, ... 55.
+        Assert.Equal(10, Host.Shots(status[0]));
         Assert.Equal(Host.Shots(status[0]), Host.Shots(status[2]));
         Assert.Equal("up", Host.Part(status[2], "trigger"));
     }
@@ -131,10 +132,13 @@ public class SwitchTests
         Assert.Equal("[]", Host.Part(status, "labels"));
     }
 
-    [Fact]
-    public void HoldKeySuspendsTheAssist()
+    [Theory]
+    [InlineData("LeftAlt")]
+    [InlineData("leftcontrol")]
+    public void HoldKeySuspendsTheAssist(string key)
     {
-        var status = Host.Status(Host.Run("player 0 1.6 0 0 0\nnpc grunt 1 0 12\nmove 1 0\nhold LeftAlt on\nframes 60\nhold LeftAlt off\nframes 30"));
+        var status = Host.Status(Host.Run("player 0 1.6 0 0 0\nnpc grunt 1 0 12\nmove 1 0\nhold " + key + " on\nframes 60\nhold " + key + " off\nframes 30",
+            "General.HoldDisableKey=" + key));
         Assert.Equal(0f, Host.Yaw(status[0]));
         Assert.True(Host.Yaw(status[1]) > 0f);
     }

@@ -11,6 +11,7 @@ public class LoaderTests
     {
         string game = Host.NewGame();
         var output = Host.RunIn(game, "language tr\nframes 1");
+        Assert.Equal("[Info   :   BepInEx] Loading [Deadeye Instinct 1.2.7]", output[0]);
         Assert.Equal(5, output.Count(l => l.Contains("] Patched ")));
         Assert.DoesNotContain(output, l => l.Contains("not found") || l.Contains("Could not find"));
         // The runtime object's host loads the runtime texts on its first frame.

@@ -89,7 +89,7 @@ namespace BepInEx.Logging
         public void LogInfo(object data) { Write("Info", data); }
         public void LogWarning(object data) { Write("Warning", data); }
         public void LogError(object data) { Write("Error", data); }
-        private void Write(string level, object data) { Console.WriteLine("[" + level.PadRight(7) + ":" + source + "] " + data); }
+        private void Write(string level, object data) { Console.WriteLine("[" + level.PadRight(7) + ":" + source.PadLeft(10) + "] " + data); }
     }
 }
 

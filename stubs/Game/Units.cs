@@ -118,9 +118,11 @@ namespace PerfectRandom.Sulfur.Core.Weapons
 
         public void SetTrigger(bool down) { triggerDown = down; }
 
+        /// <summary>The cooldown ends before LateUpdate, so a prefix on LateUpdate sees this frame's state.</summary>
+        private void Update() { bIsOnCooldown = Time.time < cooldownEnd; }
+
         private void LateUpdate()
         {
-            bIsOnCooldown = Time.time < cooldownEnd;
             if (!triggerDown) { firedThisPress = false; return; }
             if (isReloading || bIsOnCooldown || (!IsFullAutoEnabled && firedThisPress)) return;
             ShotsFired++;

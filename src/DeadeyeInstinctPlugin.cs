@@ -89,18 +89,18 @@ namespace Branedor.Sulfur.DeadeyeInstinct
                 "HardLock recoil compensation will be unavailable.");
 
             CreateRuntimeObject();
-            KeyCode axisKey = Settings.ToggleKey.Value;
+            KeyCode toggleKey = Settings.ToggleKey.Value;
             // KeyCode.None means no toggle key, so no warning is logged for it.
-            if (axisKey != KeyCode.None && !KeyInput.IsSupported(axisKey))
+            if (toggleKey != KeyCode.None && !KeyInput.IsSupported(toggleKey))
             {
-                Logger.LogWarning("ToggleKey " + axisKey
+                Logger.LogWarning("ToggleKey " + toggleKey
                     + " cannot be read; choose a keyboard key or Mouse2 to Mouse4.");
             }
             Logger.LogInfo(string.Format(
                 "{0} {1} loaded. Toggle key: {2}, hold-to-disable key: {3}.",
                 PluginName,
                 PluginVersion,
-                axisKey,
+                toggleKey,
                 Settings.HoldDisableKey.Value));
         }
 

@@ -221,10 +221,10 @@ namespace Branedor.Sulfur.DeadeyeInstinct
                 }
 
                 Bounds anchor;
-                bool hasColliders;
+                bool fromShapes;
                 // This is a cheap range filter. SqrDistance measures to the nearest point of the
                 // bounds and is 0 when the eye is inside them.
-                if (!TargetGeometry.TryGetAnchor(npc, out anchor, out hasColliders)
+                if (!TargetGeometry.TryGetAnchor(npc, out anchor, out fromShapes)
                     || Mathf.Sqrt(anchor.SqrDistance(eye)) > maxDistance)
                 {
                     continue;

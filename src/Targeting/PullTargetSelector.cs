@@ -116,13 +116,13 @@ namespace Branedor.Sulfur.DeadeyeInstinct.Targeting
                     continue;
                 }
 
-                Vector3 toEye = anchor.center - origin;
-                if (toEye.sqrMagnitude > maxDistanceSquared)
+                Vector3 toAnchor = anchor.center - origin;
+                if (toAnchor.sqrMagnitude > maxDistanceSquared)
                 {
                     continue;
                 }
 
-                float along = Vector3.Dot(toEye, forward);
+                float along = Vector3.Dot(toAnchor, forward);
                 // Anchors at or behind the camera plane cannot be in the aim cone.
                 if (along <= 0f)
                 {

@@ -432,7 +432,7 @@ namespace Branedor.Sulfur.DeadeyeInstinct
                 eye,
                 offset / distance,
                 Mathf.Max(MinimumLineOfSightDistance, distance),
-                (int)manager.geometryLayer);
+                manager.geometryLayer);
         }
     }
 }

@@ -1,5 +1,4 @@
 using BepInEx.Configuration;
-using Branedor.Sulfur.DeadeyeInstinct.Config;
  
 namespace Branedor.Sulfur.DeadeyeInstinct.Config
 {

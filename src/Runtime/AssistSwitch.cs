@@ -193,42 +193,39 @@ namespace Branedor.Sulfur.DeadeyeInstinct.Runtime
 
         private static bool IsMouseButton(KeyCode keyCode)
         {
-            int value = (int)keyCode;
-            return value == (int)KeyCode.Mouse2 || value == (int)KeyCode.Mouse3 || value == (int)KeyCode.Mouse4;
+            return keyCode == KeyCode.Mouse2 || keyCode == KeyCode.Mouse3 || keyCode == KeyCode.Mouse4;
         }
 
         private static bool TryConvert(KeyCode keyCode, out UnityEngine.InputSystem.Key key)
         {
-            int value = (int)keyCode;
-
             // Relies on both enums keeping A to Z contiguous. Example: KeyCode.C is A + 2, giving
             // Key.A + 2 = Key.C.
-            if (value >= (int)KeyCode.A && value <= (int)KeyCode.Z)
+            if (keyCode >= KeyCode.A && keyCode <= KeyCode.Z)
             {
-                key = UnityEngine.InputSystem.Key.A + (value - (int)KeyCode.A);
+                key = UnityEngine.InputSystem.Key.A + (keyCode - KeyCode.A);
                 return true;
             }
 
-            if (value >= (int)KeyCode.Alpha0 && value <= (int)KeyCode.Alpha9)
+            if (keyCode >= KeyCode.Alpha0 && keyCode <= KeyCode.Alpha9)
             {
                 // Key places Digit0 after Digit9, so only 1 to 9 are offset from Digit1.
-                key = value == (int)KeyCode.Alpha0
+                key = keyCode == KeyCode.Alpha0
                     ? UnityEngine.InputSystem.Key.Digit0
-                    : UnityEngine.InputSystem.Key.Digit1 + (value - (int)KeyCode.Alpha1);
+                    : UnityEngine.InputSystem.Key.Digit1 + (keyCode - KeyCode.Alpha1);
                 return true;
             }
 
-            if (value >= (int)KeyCode.Keypad0 && value <= (int)KeyCode.Keypad9)
+            if (keyCode >= KeyCode.Keypad0 && keyCode <= KeyCode.Keypad9)
             {
                 // Keypad digits and F1 to F12 are contiguous in both enums, so offsets map
                 // directly.
-                key = UnityEngine.InputSystem.Key.Numpad0 + (value - (int)KeyCode.Keypad0);
+                key = UnityEngine.InputSystem.Key.Numpad0 + (keyCode - KeyCode.Keypad0);
                 return true;
             }
 
-            if (value >= (int)KeyCode.F1 && value <= (int)KeyCode.F12)
+            if (keyCode >= KeyCode.F1 && keyCode <= KeyCode.F12)
             {
-                key = UnityEngine.InputSystem.Key.F1 + (value - (int)KeyCode.F1);
+                key = UnityEngine.InputSystem.Key.F1 + (keyCode - KeyCode.F1);
                 return true;
             }
 

@@ -186,9 +186,8 @@ namespace Branedor.Sulfur.DeadeyeInstinct.Targeting
 
             // Set before the hit-collider attempt, so it is true for both fallbacks.
             fromShapes = true;
-            Hitmesh hitmesh = unit.hitmesh;
 
-            if (TryGetHitCollider(unit, hitmesh, out bounds))
+            if (TryGetHitCollider(unit, unit.hitmesh, out bounds))
             {
                 return true;
             }

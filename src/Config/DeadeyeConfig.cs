@@ -97,8 +97,7 @@ namespace Branedor.Sulfur.DeadeyeInstinct.Config
         private void ReadCustom()
         {
             // The fallbacks for these shared values equal the Natural Medium column, even in
-            // Magnet mode. For example, a missing coefficient gives 1.4, not Magnet High's 1.4 by
-            // table, and a missing rotation gives 10, not Magnet High's 10 by table.
+            // Magnet mode; for these fields it holds the same values as Magnet High.
             AssistCoefficient=Value(Settings.AssistCoefficient,1.4f); RotationDeltaPerSecond=Value(Settings.RotationDeltaPerSecond,10f); MaxRotationDeltaPerFrame=Value(Settings.MaxRotationDeltaPerFrame,.9f); OuterBubbleAngleDegrees=Value(Settings.OuterBubbleAngleDegrees,34f); InnerBubbleAngleDegrees=Value(Settings.InnerBubbleAngleDegrees,8f); BubbleCurvePower=Value(Settings.BubbleCurvePower,.65f); DistanceFalloffPower=Value(Settings.DistanceFalloffPower,.35f);
             // These Magnet fallbacks equal the Magnet High column, so a missing entry behaves like
             // the Magnet default preset.
